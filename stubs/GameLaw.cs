@@ -72,8 +72,8 @@ namespace Il2CppScheduleOne.Law
                 PoliceOfficer officer = station.OfficerPool[0];
                 station.OfficerPool.RemoveAt(0);
                 group.Members.Add(officer);
-                group.Stations.Add(station);
             }
+            group.Station = station;
             Patrols.Add(group);
             return group;
         }
@@ -85,7 +85,7 @@ namespace Il2CppScheduleOne.Law
         public const float Speed = 2f;
         private readonly FootPatrolRoute _route;
         private int _waypoint;
-        internal readonly List<PoliceStation> Stations = new List<PoliceStation>();
+        internal PoliceStation Station;
         public List<NPC> Members { get; } = new List<NPC>();
 
         internal PatrolGroup(FootPatrolRoute route) { _route = route; _waypoint = route.StartWaypointIndex; }
@@ -105,13 +105,12 @@ namespace Il2CppScheduleOne.Law
             if (all) _waypoint = (_waypoint + 1) % _route.Waypoints.Length;
         }
 
-        // The officers go back to their stations' pools.
+        // The officers go back to their station's pool.
         public void DisbandGroup()
         {
-            for (int i = 0; i < Members.Count; i++)
-                if (Members[i] != null && Stations[i] != null) Stations[i].OfficerPool.Add((PoliceOfficer)Members[i]);
+            foreach (NPC m in Members)
+                if (m != null && Station != null) Station.OfficerPool.Add((PoliceOfficer)m);
             Members.Clear();
-            Stations.Clear();
             if (LawManager.InstanceExists) LawManager.Instance.Patrols.Remove(this);
         }
     }

@@ -118,7 +118,6 @@ namespace UnityEngine
             float dist = (float)Math.Sqrt(d.sqrMagnitude);
             return dist <= maxDistanceDelta ? target : current + d * (maxDistanceDelta / dist);
         }
-        public override string ToString() => $"({x:F1}, {y:F1}, {z:F1})";
     }
 
     public static class Mathf

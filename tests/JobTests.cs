@@ -39,10 +39,8 @@ namespace LooseEnds.Tests
             Scene s = new Scene();
             Player p1 = Scene.Player("P1", 3f);
             NPC near = Scene.Spawn<NPC>("near", -10f), far = Scene.Spawn<NPC>("far", -100f);
-            NPC victim = Scene.Spawn<NPC>("victim", 0f);
-            victim.Health.NotifyAttackedByPlayer(p1);
-            victim.Health.Die();
-            Scene.Spawn<NPC>("other", 50f).Health.Die();
+            Scene.Kill(p1);
+            Scene.Kill(null, "other");
             Assert.Equal(1, s.Count("victim died, killer=P1."));
             Assert.Equal(1, s.Count("other died, killer=none."));
             Assert.Equal(1, s.Count("near will recognise P1"));
@@ -107,8 +105,7 @@ namespace LooseEnds.Tests
             Scene s = new Scene();
             Player p1 = Scene.Player("P1", 3f);
             NPC witness = Scene.Spawn<NPC>("witness", -10f);
-            Scene.Spawn<NPC>("victim", 0f).Health.NotifyAttackedByPlayer(p1);
-            NPCManager.NPCRegistry.Find(n => n.name == "victim").Health.Die();
+            Scene.Kill(p1);
             s.Run(6f);
             Assert.Equal(1, s.Count("witness recognised P1 - CALLING the police"));
             Assert.Equal(1, s.Count("CONNECTED - P1 is Investigating"));

@@ -81,9 +81,7 @@ namespace LooseEnds.Tests
             Scene s = new Scene();
             Player p1 = Scene.Player("P1", 3f);
             NPC witness = Scene.Spawn<NPC>("witness", -10f);
-            NPC victim = Scene.Spawn<NPC>("victim", 0f);
-            victim.Health.NotifyAttackedByPlayer(p1);
-            victim.Health.Die();
+            Scene.Kill(p1);
             s.Run(1f);
             witness.Behaviour.CallPoliceBehaviour.End_Networked();
             s.Run(11f);

@@ -64,12 +64,19 @@ namespace LooseEnds.Tests
             return s;
         }
 
-        // A killed NPC at x = 0 and a bystander walking up to the body, so a report starts.
-        internal static NPC KillAndReport(Player killer)
+        // An NPC at x = 0 attacked by the killer (if any) and killed.
+        internal static NPC Kill(Player killer, string name = "victim")
         {
-            NPC victim = Spawn<NPC>("victim", 0f);
+            NPC victim = Spawn<NPC>(name, 0f);
             if (killer != null) victim.Health.NotifyAttackedByPlayer(killer);
             victim.Health.Die();
+            return victim;
+        }
+
+        // A killed NPC and a bystander next to the body, so a report starts.
+        internal static NPC KillAndReport(Player killer)
+        {
+            NPC victim = Kill(killer);
             Spawn<NPC>("finder", 3f);
             return victim;
         }
